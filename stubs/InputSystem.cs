@@ -14,7 +14,7 @@ namespace UnityEngine.InputSystem
         internal static void EndFrame()
         {
             foreach (var b in buttons) b.wasPressedThisFrame = false;
-            foreach (var m in motions) m.Set(Vector2.zero);
+            foreach (var m in motions) m.Set(default);
         }
     }
 

@@ -40,13 +40,11 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 zero => new(0f, 0f);
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
@@ -80,7 +78,6 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
@@ -251,7 +248,6 @@ namespace UnityEngine
         private readonly float _t0, _v0, _t1, _v1;
         private AnimationCurve(float t0, float v0, float t1, float v1) { _t0 = t0; _v0 = v0; _t1 = t1; _v1 = v1; }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new(timeStart, valueStart, timeEnd, valueEnd);
-        public float Evaluate(float time) => Mathf.Lerp(_v0, _v1, (time - _t0) / (_t1 - _t0));
     }
 
     public static class Random
