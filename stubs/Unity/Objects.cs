@@ -47,10 +47,9 @@ namespace UnityEngine
 
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
-        /// <summary>Live objects of active GameObjects (and live ScriptableObjects).</summary>
+        /// <summary>The components of type T on active GameObjects; a destroyed one is no longer listed.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-            StandInHost.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>()
-                .Where(c => !c.destroyed).ToArray();
+            StandInHost.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().ToArray();
     }
 
     public class ScriptableObject : Object
@@ -96,7 +95,7 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() => components.Where(Alive).OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
         /// <summary>One shared mesh per primitive type, a renderer and a box collider.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -138,7 +137,7 @@ namespace UnityEngine
             void Walk(Transform t)
             {
                 if (!includeInactive && !t.gameObject.activeInHierarchy) return;
-                found.AddRange(t.gameObject.components.Where(Alive).OfType<T>());
+                found.AddRange(t.gameObject.components.OfType<T>());
                 foreach (var child in t.children) Walk(child);
             }
             Walk(transform);
@@ -173,31 +172,28 @@ namespace UnityEngine
     public sealed class Transform : Component
     {
         internal readonly List<Transform> children = [];
-        private Vector3 _localPosition;
-        private Quaternion _localRotation = Quaternion.identity;
-        private Vector3 _localScale = Vector3.one;
 
         public Transform parent { get; private set; }
         public Transform root => parent is null ? this : parent.root;
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
-        public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
-            get => parent is null ? _localPosition : parent.TransformPoint(_localPosition);
-            set => _localPosition = parent is null ? value : parent.InverseTransformPoint(value);
+            get => parent is null ? localPosition : parent.TransformPoint(localPosition);
+            set => localPosition = parent is null ? value : parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
-            get => parent is null ? _localRotation : parent.rotation * _localRotation;
-            set => _localRotation = parent is null ? value : Quaternion.Inverse(parent.rotation) * value;
+            get => parent is null ? localRotation : parent.rotation * localRotation;
+            set => localRotation = parent is null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => parent is null ? _localScale : Vector3.Scale(parent.lossyScale, _localScale);
+        public Vector3 lossyScale => parent is null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
 
@@ -221,13 +217,13 @@ namespace UnityEngine
             position = pos;
             rotation = rot;
             var ps = newParent is null ? Vector3.one : newParent.lossyScale;
-            _localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
+            localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
         {
             var q = Quaternion.Euler(xAngle, yAngle, zAngle);
-            if (relativeTo == Space.Self) _localRotation = _localRotation * q;
+            if (relativeTo == Space.Self) localRotation = localRotation * q;
             else rotation = q * rotation;
         }
 

@@ -26,9 +26,9 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            foreach (var b in LiveBehaviours()) if (Object.Alive(b) && b.enabled && b.gameObject.activeInHierarchy) b.Send("Update");
+            SendToActive("Update");
             ScreenTexts.Clear();
-            foreach (var b in LiveBehaviours()) if (Object.Alive(b) && b.enabled && b.gameObject.activeInHierarchy) b.Send("OnGUI");
+            SendToActive("OnGUI");
             foreach (var (obj, _) in _pendingDestroys.Where(p => p.due <= Time.time).ToList())
             {
                 _pendingDestroys.RemoveAll(p => ReferenceEquals(p.obj, obj));
@@ -40,12 +40,23 @@ namespace UnityEngine
         /// <summary>Destroys every object, those kept across scene loads included.</summary>
         public static void Reset()
         {
-            foreach (var go in objects.ToList()) if (go.transform.parent is null) DestroyNow(go);
+            DestroyRoots(keepDontDestroyOnLoad: false);
             _pendingDestroys.Clear();
             ScreenTexts.Clear();
         }
 
-        private static List<MonoBehaviour> LiveBehaviours() => objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToList();
+        /// <summary>Sends a message to every enabled behaviour of an active object, skipping any destroyed on the way.</summary>
+        private static void SendToActive(string message)
+        {
+            foreach (var b in objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToList())
+                if (Object.Alive(b) && b.enabled && b.gameObject.activeInHierarchy) b.Send(message);
+        }
+
+        private static void DestroyRoots(bool keepDontDestroyOnLoad)
+        {
+            foreach (var go in objects.ToList())
+                if (go.transform.parent is null && !(keepDontDestroyOnLoad && go.dontDestroyOnLoad)) DestroyNow(go);
+        }
 
         internal static void ScheduleDestroy(Object obj, float delay)
         {
@@ -70,10 +81,7 @@ namespace UnityEngine
             obj.destroyed = true;
         }
 
-        internal static void UnloadScene()
-        {
-            foreach (var go in objects.ToList()) if (go.transform.parent is null && !go.dontDestroyOnLoad) DestroyNow(go);
-        }
+        internal static void UnloadScene() => DestroyRoots(keepDontDestroyOnLoad: true);
     }
 
     public static class Time
