@@ -231,9 +231,11 @@ public static class Ac130ThermalHud
         // _monoLarge is shared, so its colour is switched only for the fuel line and then set back
         // to the HUD colour before the next label.
         _monoLarge!.normal.textColor = timerColor;
-        // Minutes are truncated and seconds keep one decimal: 75.3 seconds prints as 1:15.3.
-        var mins = (int)(remainingSeconds / 60f);
-        var secs = remainingSeconds % 60f;
+        // The time is rounded to tenths, then split into minutes and seconds with one decimal:
+        // 75.3 seconds prints as 1:15.3 and 59.97 as 1:00.0.
+        var tenths = Mathf.RoundToInt(remainingSeconds * 10f);
+        var mins = tenths / 600;
+        var secs = tenths % 600 / 10f;
         GUI.Label(new Rect(sw - 242f, 122f, 190f, 28f), $"FUEL  {mins:0}:{secs:00.0}", _monoLarge);
         _monoLarge.normal.textColor = hudColor;
         GUI.Label(new Rect(sw - 242f, 148f, 190f, 22f), $"CONFIRMED KILLS: {sortieKills}", _monoMed);
@@ -522,6 +524,12 @@ public static class Ac130ThermalHud
                     }
                 }
             }
+        }
+        else
+        {
+            // Positions stored before tracking was turned off are stale, so sampling starts afresh.
+            _prevWorldPos.Clear();
+            _smoothedWorldVel.Clear();
         }
 
         // --- Players / allies: cyan brackets with blinking center dot ---

@@ -21,10 +21,10 @@ namespace GaltaRia.World
     public static class Ac130Models
     {
         /// <summary>
-        /// Keyed by the packed colour-and-emission value built in GetLitMaterial; entries live for
-        /// the whole session and are reused by every builder.
+        /// Keyed by the packed colour-and-emission value built in GetLitMaterial with the smoothness
+        /// and metallic values; entries live for the whole session and are reused by every builder.
         /// </summary>
-        private static readonly Dictionary<uint, Material> _matCache = new Dictionary<uint, Material>();
+        private static readonly Dictionary<(uint, float, float), Material> _matCache = new Dictionary<(uint, float, float), Material>();
         private static Shader _litShader;
         private static Shader _unlitShader;
         /// <summary>
@@ -112,7 +112,7 @@ namespace GaltaRia.World
         }
 
         /// <summary>
-        /// Returns one shared material per packed key. Red, green and blue fill the top three
+        /// Returns one shared material per packed key, smoothness and metallic. Red, green and blue fill the top three
         /// bytes, and emission times 25, clamped to 0..255, fills the low byte. For example
         /// (42,46,54) with emission 0 gives 0x2A2E3600. Emission 2.8 gives (int)70, a low byte of
         /// 0x46; 0.35 gives 8; anything above 10.2 clamps to 255.
@@ -124,7 +124,7 @@ namespace GaltaRia.World
             uint key = (uint)(color.r << 24 | color.g << 16 | color.b << 8 | Mathf.Clamp((int)(emission * 25f), 0, 255));
             // Unity's overloaded null check also treats a destroyed material as missing, so it is
             // rebuilt and its dictionary entry overwritten.
-            if (_matCache.TryGetValue(key, out var cached) && cached != null) return cached;
+            if (_matCache.TryGetValue((key, smoothness, metallic), out var cached) && cached != null) return cached;
 
             // The shader is chosen only while none is held. The first name that both exists and is
             // supported wins, in the order listed.
@@ -193,9 +193,9 @@ namespace GaltaRia.World
                 mat.globalIlluminationFlags = MaterialGlobalIlluminationFlags.RealtimeEmissive;
             }
 
-            // Stored under the key, so later calls with the same colour and emission byte get this
-            // same material back.
-            _matCache[key] = mat;
+            // Stored under the key, so later calls with the same colour, emission byte, smoothness
+            // and metallic get this same material back.
+            _matCache[(key, smoothness, metallic)] = mat;
             return mat;
         }
 
