@@ -112,10 +112,10 @@ namespace GaltaRia.World
         }
 
         /// <summary>
-        /// Returns one shared material per packed key, smoothness and metallic. Red, green and blue fill the top three
-        /// bytes, and emission times 25, clamped to 0..255, fills the low byte. For example
-        /// (42,46,54) with emission 0 gives 0x2A2E3600. Emission 2.8 gives (int)70, a low byte of
-        /// 0x46; 0.35 gives 8; anything above 10.2 clamps to 255.
+        /// Returns one shared material per packed key, smoothness and metallic. Red, green and blue
+        /// fill the top three bytes of the key, and emission times 25, clamped to 0..255, fills the
+        /// low byte. For example (42,46,54) with emission 0 gives 0x2A2E3600. Emission 2.8 gives
+        /// (int)70, a low byte of 0x46; 0.35 gives 8; anything above 10.2 clamps to 255.
         /// </summary>
         public static Material GetLitMaterial(Color32 color, float emission = 0f, float smoothness = 0.12f, float metallic = 0.15f)
         {
