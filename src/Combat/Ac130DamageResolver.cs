@@ -159,7 +159,7 @@ namespace GaltaRia.Combat
 
             // No confirmation is sent when nothing was hit.
             if (hits > 0)
-                GaltaRia.Net.Ac130NetSync.SendHitConfirm(gunnerSteamId, hits, kills, weapon);
+                Ac130NetSync.SendHitConfirm(gunnerSteamId, hits, kills, weapon);
 
             // Optional blast shove on players near the impact; the gunner is skipped while a sortie is active.
             if (Plugin.Instance.ConfigPlayerBlastKnockback.Value)

@@ -86,7 +86,7 @@ namespace GaltaRia.Net
                 if (!string.IsNullOrWhiteSpace(name))
                     return name;
             }
-            var local = GaltaRia.Combat.Ac130DamageResolver.FindPlayerBySteamId(steamId);
+            var local = Ac130DamageResolver.FindPlayerBySteamId(steamId);
             if (local != null && !string.IsNullOrWhiteSpace(local.playerName))
                 return local.playerName;
             if (SteamManager.Initialized && steamId > 1000UL)
@@ -154,7 +154,7 @@ namespace GaltaRia.Net
         public static void RequestPickupBriefcase(int caseId)
         {
             ulong me = GetOwnSteamId();
-            if (NetworkServer.active) { GaltaRia.World.Ac130BriefcaseSpawner.Instance?.ServerTryPickupCase(caseId, me); return; }
+            if (NetworkServer.active) { Ac130BriefcaseSpawner.Instance?.ServerTryPickupCase(caseId, me); return; }
             SendRaw($"{Prefix}PICKUP|{caseId}");
         }
 
@@ -164,14 +164,14 @@ namespace GaltaRia.Net
         public static void RequestDropBriefcase(int caseId, Vector3 dropPos, float yaw)
         {
             ulong me = GetOwnSteamId();
-            if (NetworkServer.active) { GaltaRia.World.Ac130BriefcaseSpawner.Instance?.ServerTryDropCarriedCase(caseId, me, dropPos, yaw); return; }
+            if (NetworkServer.active) { Ac130BriefcaseSpawner.Instance?.ServerTryDropCarriedCase(caseId, me, dropPos, yaw); return; }
             SendRaw($"{Prefix}DROP|{caseId}|{F(dropPos.x)}|{F(dropPos.y)}|{F(dropPos.z)}|{F(yaw)}");
         }
 
         public static void RequestActivateBriefcase(int caseId)
         {
             ulong me = GetOwnSteamId();
-            if (NetworkServer.active) { GaltaRia.World.Ac130BriefcaseSpawner.Instance?.ServerTryActivateCase(caseId, me); return; }
+            if (NetworkServer.active) { Ac130BriefcaseSpawner.Instance?.ServerTryActivateCase(caseId, me); return; }
             SendRaw($"{Prefix}ACTIVATE|{caseId}");
         }
 
@@ -191,7 +191,7 @@ namespace GaltaRia.Net
         public static void RequestOrFireShot(Ac130Weapon weapon, Vector3 targetPos)
         {
             ulong me = GetOwnSteamId();
-            if (NetworkServer.active) { GaltaRia.Combat.Ac130SortieController.Instance?.ServerFireWeapon(me, weapon, targetPos); return; }
+            if (NetworkServer.active) { Ac130SortieController.Instance?.ServerFireWeapon(me, weapon, targetPos); return; }
             SendRaw($"{Prefix}FIRE|{(int)weapon}|{F(targetPos.x)}|{F(targetPos.y)}|{F(targetPos.z)}");
         }
 
@@ -207,7 +207,7 @@ namespace GaltaRia.Net
         /// </summary>
         public static void SendHitConfirm(ulong gunnerSteamId, int hits, int kills, Ac130Weapon weapon)
         {
-            if (gunnerSteamId == GetOwnSteamId()) { GaltaRia.Combat.Ac130SortieController.Instance?.OnLocalGunnerHitConfirm(hits, kills, weapon); return; }
+            if (gunnerSteamId == GetOwnSteamId()) { Ac130SortieController.Instance?.OnLocalGunnerHitConfirm(hits, kills, weapon); return; }
             if (NetworkServer.active) SendRaw($"{Prefix}HIT|{gunnerSteamId}|{hits}|{kills}|{(int)weapon}");
         }
 
@@ -217,7 +217,7 @@ namespace GaltaRia.Net
         public static void RequestEarlyExit()
         {
             ulong me = GetOwnSteamId();
-            if (NetworkServer.active) { GaltaRia.Combat.Ac130SortieController.Instance?.ServerEndSortie(me, false); return; }
+            if (NetworkServer.active) { Ac130SortieController.Instance?.ServerEndSortie(me, false); return; }
             SendRaw($"{Prefix}EXIT|1");
         }
 
@@ -246,10 +246,8 @@ namespace GaltaRia.Net
                 // Drops messages from other lobbies and everything received while not in a lobby.
                 if (lobby == 0 || cb.m_ulSteamIDLobby != lobby) return;
 
-                CSteamID userId = default;
-                EChatEntryType entryType = EChatEntryType.k_EChatEntryTypeInvalid;
                 // Non-chat entry types and empty reads are ignored.
-                int read = SteamMatchmaking.GetLobbyChatEntry(new CSteamID(lobby), (int)cb.m_iChatID, out userId, _buf, _buf.Length, out entryType);
+                int read = SteamMatchmaking.GetLobbyChatEntry(new CSteamID(lobby), (int)cb.m_iChatID, out CSteamID userId, _buf, _buf.Length, out EChatEntryType entryType);
                 if (read <= 0 || entryType != EChatEntryType.k_EChatEntryTypeChatMsg) return;
 
                 string text = Encoding.UTF8.GetString(_buf, 0, read);
@@ -270,22 +268,22 @@ namespace GaltaRia.Net
                 {
                     // CLAIM is accepted as an alias for ACTIVATE.
                     if (kind == "PICKUP" && p.Length >= 3 && int.TryParse(p[2], out int pickupId))
-                        GaltaRia.World.Ac130BriefcaseSpawner.Instance?.ServerTryPickupCase(pickupId, sender);
+                        Ac130BriefcaseSpawner.Instance?.ServerTryPickupCase(pickupId, sender);
                     else if (kind == "DROP" && p.Length >= 7 && int.TryParse(p[2], out int dropId))
                     {
                         Vector3 dp = new Vector3(P(p[3]), P(p[4]), P(p[5]));
                         float yaw = P(p[6]);
-                        GaltaRia.World.Ac130BriefcaseSpawner.Instance?.ServerTryDropCarriedCase(dropId, sender, dp, yaw);
+                        Ac130BriefcaseSpawner.Instance?.ServerTryDropCarriedCase(dropId, sender, dp, yaw);
                     }
                     else if ((kind == "ACTIVATE" || kind == "CLAIM") && p.Length >= 3 && int.TryParse(p[2], out int actId))
-                        GaltaRia.World.Ac130BriefcaseSpawner.Instance?.ServerTryActivateCase(actId, sender);
+                        Ac130BriefcaseSpawner.Instance?.ServerTryActivateCase(actId, sender);
                     else if (kind == "FIRE" && p.Length >= 6 && int.TryParse(p[2], out int w))
                     {
                         Vector3 target = new Vector3(P(p[3]), P(p[4]), P(p[5]));
-                        GaltaRia.Combat.Ac130SortieController.Instance?.ServerFireWeapon(sender, (Ac130Weapon)w, target);
+                        Ac130SortieController.Instance?.ServerFireWeapon(sender, (Ac130Weapon)w, target);
                     }
                     else if (kind == "EXIT")
-                        GaltaRia.Combat.Ac130SortieController.Instance?.ServerEndSortie(sender, false);
+                        Ac130SortieController.Instance?.ServerEndSortie(sender, false);
                     return;
                 }
 
@@ -300,7 +298,7 @@ namespace GaltaRia.Net
 
                 if (kind == "CASES" && p.Length >= 3)
                 {
-                    var list = new System.Collections.Generic.List<Ac130BriefcaseSpawner.CaseRecord>();
+                    var list = new List<Ac130BriefcaseSpawner.CaseRecord>();
                     // Parsing starts at index 3 to skip prefix, kind and count. Entries with fewer
                     // than seven fields, or a bad id or state, are skipped rather than aborting
                     // the list.
@@ -309,22 +307,21 @@ namespace GaltaRia.Net
                         string[] f = p[i].Split(',');
                         if (f.Length < 7) continue;
                         if (!int.TryParse(f[0], out int id) || !int.TryParse(f[1], out int st)) continue;
-                        ulong carrier = 0UL;
                         // A failed parse leaves carrier at 0.
-                        ulong.TryParse(f[6], out carrier);
+                        ulong.TryParse(f[6], out ulong carrier);
                         list.Add(new Ac130BriefcaseSpawner.CaseRecord
                         {
                             Id = id,
-                            State = (GaltaRia.World.BriefcaseState)st,
+                            State = (BriefcaseState)st,
                             Position = new Vector3(P(f[2]), P(f[3]), P(f[4])),
                             Yaw = P(f[5]),
                             CarrierSteamId = carrier
                         });
                     }
-                    GaltaRia.World.Ac130BriefcaseSpawner.Instance?.ClientSyncCases(list);
+                    Ac130BriefcaseSpawner.Instance?.ClientSyncCases(list);
                 }
                 else if (kind == "SPEECH" && p.Length >= 3)
-                    GaltaRia.World.Ac130BriefcaseSpawner.ShowLocalKingSpeech(p[2]);
+                    Ac130BriefcaseSpawner.ShowLocalKingSpeech(p[2]);
                 else if (kind == "START" && p.Length >= 11)
                 {
                     // Failed parses leave the values at 0.
@@ -334,8 +331,8 @@ namespace GaltaRia.Net
                     float r = P(p[7]), alt = P(p[8]), dur = P(p[9]), ang = P(p[10]);
                     // The activated case is shown as consumed before the sortie visuals and seat
                     // start.
-                    GaltaRia.World.Ac130BriefcaseSpawner.Instance?.MarkCaseConsumedVisual(caseId);
-                    GaltaRia.Combat.Ac130SortieController.Instance?.StartSortieVisualAndSeat(gunner, c, r, alt, dur, ang);
+                    Ac130BriefcaseSpawner.Instance?.MarkCaseConsumedVisual(caseId);
+                    Ac130SortieController.Instance?.StartSortieVisualAndSeat(gunner, c, r, alt, dur, ang);
                 }
                 else if (kind == "SHOT" && p.Length >= 10)
                 {
@@ -343,7 +340,7 @@ namespace GaltaRia.Net
                     int.TryParse(p[3], out int w);
                     Vector3 muzzle = new Vector3(P(p[4]), P(p[5]), P(p[6]));
                     Vector3 target = new Vector3(P(p[7]), P(p[8]), P(p[9]));
-                    GaltaRia.Combat.Ac130SortieController.Instance?.ClientReceiveShot(g, (Ac130Weapon)w, muzzle, target);
+                    Ac130SortieController.Instance?.ClientReceiveShot(g, (Ac130Weapon)w, muzzle, target);
                 }
                 else if (kind == "HIT" && p.Length >= 6)
                 {
@@ -351,16 +348,16 @@ namespace GaltaRia.Net
                     // HIT messages meant for another gunner are ignored here.
                     if (g != GetOwnSteamId()) return;
                     int.TryParse(p[3], out int hits); int.TryParse(p[4], out int kills); int.TryParse(p[5], out int w);
-                    GaltaRia.Combat.Ac130SortieController.Instance?.OnLocalGunnerHitConfirm(hits, kills, (Ac130Weapon)w);
+                    Ac130SortieController.Instance?.OnLocalGunnerHitConfirm(hits, kills, (Ac130Weapon)w);
                 }
                 else if (kind == "END")
                 {
                     // Only the exact value "2" triggers immediate cleanup. "1", any other value or
                     // a missing field runs the normal end for all.
                     if (p.Length >= 3 && p[2] == "2")
-                        GaltaRia.Combat.Ac130SortieController.Instance?.CleanupImmediateAndStopPlaneSounds();
+                        Ac130SortieController.Instance?.CleanupImmediateAndStopPlaneSounds();
                     else
-                        GaltaRia.Combat.Ac130SortieController.Instance?.EndSortieAll();
+                        Ac130SortieController.Instance?.EndSortieAll();
                 }
             }
             catch (Exception ex)
