@@ -425,8 +425,8 @@ public sealed class Ac130ShellSystem : MonoBehaviour
         if (CameraManager.Instance != null && GameManager.Instance != null && GameManager.Instance.LocalPlayer != null)
         {
             // The player in the gunner seat gets no shake from any impact.
-            bool localGun = Ac130SortieController.Instance != null && Ac130SortieController.Instance.IsLocalPlayerInGunnerSeat;
-            if (!localGun)
+            bool isLocalGunner = Ac130SortieController.Instance != null && Ac130SortieController.Instance.IsLocalPlayerInGunnerSeat;
+            if (!isLocalGunner)
             {
                 float distToBlast = Vector3.Distance(GameManager.Instance.LocalPlayer.transform.position, hitPos);
                 if (distToBlast < shakeRadius)

@@ -279,8 +279,8 @@ namespace GaltaRia.Combat
             if (UIPauseMenu.Instance != null && UIPauseMenu.Instance.IsPauseMenuOpen) return true;
             if (InputManager.Instance != null)
             {
-                var is_state = InputManager.Instance.CurrentInputState;
-                if (is_state != InputManager.InputState.DefaultGameplay && is_state != InputManager.InputState.Death) return true;
+                var inputState = InputManager.Instance.CurrentInputState;
+                if (inputState != InputManager.InputState.DefaultGameplay && inputState != InputManager.InputState.Death) return true;
             }
             return false;
         }
@@ -797,7 +797,7 @@ namespace GaltaRia.Combat
         {
             // Captured before ExitLocalGunnerSeat clears the flags, so the closing beep plays only
             // on the gunner's peer.
-            bool isGunnerInternal = IsLocalPlayerInGunnerSeat || IsOpeningLaptop;
+            bool wasGunner = IsLocalPlayerInGunnerSeat || IsOpeningLaptop;
             ExitLocalGunnerSeat();
 
             if (_engineAudio != null)
@@ -818,7 +818,7 @@ namespace GaltaRia.Combat
             _phase = SortiePhase.Inactive;
             Ac130Audio.StopCabin2DSounds();
 
-            if (isGunnerInternal)
+            if (wasGunner)
             {
                 Ac130Audio.Play2D(Ac130Audio.RadioBeep, 0.55f, 1f);
             }
@@ -857,12 +857,12 @@ namespace GaltaRia.Combat
         /// </summary>
         public void EndSortieAll()
         {
-            bool isGunnerInternal = IsLocalPlayerInGunnerSeat || IsOpeningLaptop;
+            bool wasGunner = IsLocalPlayerInGunnerSeat || IsOpeningLaptop;
             ExitLocalGunnerSeat();
 
             Ac130Audio.StopCabin2DSounds();
 
-            if (isGunnerInternal)
+            if (wasGunner)
             {
                 Ac130Audio.Play2D(Ac130Audio.RadioBeep, 0.55f, 1f);
             }
@@ -907,8 +907,8 @@ namespace GaltaRia.Combat
 
             if (InputManager.Instance != null)
             {
-                var isState = InputManager.Instance.CurrentInputState;
-                if (isState == InputManager.InputState.Building || isState == InputManager.InputState.SceneLoad)
+                var inputState = InputManager.Instance.CurrentInputState;
+                if (inputState == InputManager.InputState.Building || inputState == InputManager.InputState.SceneLoad)
                 {
                     ForceAbortAndSilenceAll();
                     return;
@@ -930,8 +930,8 @@ namespace GaltaRia.Combat
             // A zero delta time also counts as paused. While paused nothing advances, including
             // the sortie timer, and the engine is muted, but the E key can still leave the seat
             // once more than 0.5 s of orbit time has passed.
-            bool isShellPaused = IsNonGameplayOverlayOpen() || Time.deltaTime <= 0f;
-            if (isShellPaused)
+            bool isPaused = IsNonGameplayOverlayOpen() || Time.deltaTime <= 0f;
+            if (isPaused)
             {
                 if (_gatlingAudioLoop != null && _gatlingAudioLoop.isPlaying) _gatlingAudioLoop.Stop();
                 _wasGatlingFiring = false;
@@ -1366,8 +1366,8 @@ namespace GaltaRia.Combat
                 _ => 32f
             };
 
-            float targetFovWorks = _zoomedIn ? baseFov * 0.48f : baseFov;
-            _currentFov = Mathf.Lerp(_currentFov, targetFovWorks, dt * 11f);
+            float targetFov = _zoomedIn ? baseFov * 0.48f : baseFov;
+            _currentFov = Mathf.Lerp(_currentFov, targetFov, dt * 11f);
 
             var cinemachineLens = _gunnerVCam.Lens;
             cinemachineLens.FieldOfView = _currentFov;
@@ -1464,33 +1464,33 @@ namespace GaltaRia.Combat
             // Fallback: intersect the ray with the focus plane when it points down; otherwise use
             // 220 units. Example: origin Y 80, focus 10, direction Y −0.5 gives (10 − 80) / −0.5 =
             // 140, and the result is clamped to 25–1200.
-            float forwardComponent = Vector3.Dot(ray.direction, Vector3.up);
-            float projDist = forwardComponent < -0.02f
-                ? (worldFocusY - ray.origin.y) / forwardComponent
+            float verticalComponent = Vector3.Dot(ray.direction, Vector3.up);
+            float projDist = verticalComponent < -0.02f
+                ? (worldFocusY - ray.origin.y) / verticalComponent
                 : 220f;
 
-            var respectiveFallback = ray.origin + ray.direction * Mathf.Clamp(projDist, 25f, 1200f);
-            respectiveFallback.y = worldFocusY;
+            var fallbackPoint = ray.origin + ray.direction * Mathf.Clamp(projDist, 25f, 1200f);
+            fallbackPoint.y = worldFocusY;
 
             // A downward probe from 7.5 above the focus plane, 22 units long, snaps the point to
             // the nearest upward-facing surface (normal.y ≥ 0.35).
-            var secondDownRay = Physics.RaycastAll(new Vector3(respectiveFallback.x, worldFocusY + 7.5f, respectiveFallback.z), Vector3.down, 22f, ~0, QueryTriggerInteraction.Ignore);
-            if (secondDownRay != null && secondDownRay.Length > 0)
+            var downHits = Physics.RaycastAll(new Vector3(fallbackPoint.x, worldFocusY + 7.5f, fallbackPoint.z), Vector3.down, 22f, ~0, QueryTriggerInteraction.Ignore);
+            if (downHits != null && downHits.Length > 0)
             {
-                float localTerrainMin = float.MaxValue;
-                for (int i = 0; i < secondDownRay.Length; i++)
+                float nearestDistance = float.MaxValue;
+                for (int i = 0; i < downHits.Length; i++)
                 {
-                    var collider = secondDownRay[i].collider;
+                    var collider = downHits[i].collider;
                     if (collider == null || collider.name.StartsWith("AC130_", StringComparison.Ordinal)) continue;
                     if (collider is TerrainCollider ||
                         collider.GetComponent<Renderer>() != null ||
                         collider.GetComponentInParent<Renderer>() != null)
                     {
-                        if (secondDownRay[i].normal.y < 0.35f) continue;
-                        if (secondDownRay[i].distance < localTerrainMin)
+                        if (downHits[i].normal.y < 0.35f) continue;
+                        if (downHits[i].distance < nearestDistance)
                         {
-                            localTerrainMin = secondDownRay[i].distance;
-                            respectiveFallback = secondDownRay[i].point;
+                            nearestDistance = downHits[i].distance;
+                            fallbackPoint = downHits[i].point;
                         }
                     }
                 }
@@ -1500,12 +1500,12 @@ namespace GaltaRia.Combat
                 var t = LevelManager.Instance.Terrain;
                 // If the probe finds nothing, terrain height is used when it is no more than 8.5
                 // above the focus plane; otherwise the point stays on the plane.
-                float altitudeSurface = t.SampleHeight(respectiveFallback) + t.transform.position.y;
-                if (altitudeSurface <= worldFocusY + 8.5f)
-                    respectiveFallback.y = altitudeSurface;
+                float surfaceHeight = t.SampleHeight(fallbackPoint) + t.transform.position.y;
+                if (surfaceHeight <= worldFocusY + 8.5f)
+                    fallbackPoint.y = surfaceHeight;
             }
 
-            return respectiveFallback;
+            return fallbackPoint;
         }
 
         // ==============================================================================

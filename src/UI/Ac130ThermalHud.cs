@@ -410,7 +410,7 @@ public static class Ac130ThermalHud
             var enemyCol = new Color(1f, 0.28f, 0.22f, 0.90f);
             var bossCol = new Color(1f, 0.76f, 0.16f, 0.98f);
             var lockedCol = new Color(1f, 0.94f, 0.38f, 0.98f);
-            var cam_cx = sw * 0.5f; var cam_cy = sh * 0.5f;
+            var centreX = sw * 0.5f; var centreY = sh * 0.5f;
             var pulse = 1f + Mathf.Sin(now * 7f) * 0.16f;
 
             var nearestEnemyId = 0;
@@ -459,7 +459,7 @@ public static class Ac130ThermalHud
                 _smoothedScreenPos[id] = rawScreen;
 
                 // Squared distance from the screen centre; the smallest one wins the lock.
-                var d2 = (rawScreen.x - cam_cx) * (rawScreen.x - cam_cx) + (rawScreen.y - cam_cy) * (rawScreen.y - cam_cy);
+                var d2 = (rawScreen.x - centreX) * (rawScreen.x - centreX) + (rawScreen.y - centreY) * (rawScreen.y - centreY);
                 if (d2 < nearestScreenDistSq)
                 {
                     nearestScreenDistSq = d2;
@@ -533,10 +533,10 @@ public static class Ac130ThermalHud
         }
 
         // --- Players / allies: cyan brackets with blinking center dot ---
-        var jpulse = ((int)(now * 3.5f) % 2) == 0;
+        var blinkOn = ((int)(now * 3.5f) % 2) == 0;
         // The blink flips every 1/3.5 of a second, about 0.29 s, toggling both the bracket alpha
         // and the white centre dot.
-        var playerCol = jpulse ? new Color(0.28f, 0.92f, 1f, 0.95f) : new Color(0.28f, 0.92f, 1f, 0.42f);
+        var playerCol = blinkOn ? new Color(0.28f, 0.92f, 1f, 0.95f) : new Color(0.28f, 0.92f, 1f, 0.42f);
 
         foreach (var player in FirstPersonController.LocalPlayers)
         {
@@ -548,7 +548,7 @@ public static class Ac130ThermalHud
             var screenY = sh - sp.y;
 
             DrawCornerBracket(sp.x - 11f, screenY - 11f, 22f, 22f, 6f, 2f, playerCol);
-            if (jpulse) DrawRect(sp.x - 3f, screenY - 3f, 6f, 6f, Color.white);
+            if (blinkOn) DrawRect(sp.x - 3f, screenY - 3f, 6f, 6f, Color.white);
 
             // Players without a name are labelled ALLY.
             var label = string.IsNullOrEmpty(player.playerName) ? "ALLY" : player.playerName;

@@ -214,9 +214,9 @@ namespace GaltaRia.World
                     var carrier = Ac130DamageResolver.FindPlayerBySteamId(rec.CarrierSteamId);
                     // A carrier who is not found, is dead, or now holds another carriable all
                     // count as losing the laptop.
-                    bool carrierDead = carrier == null || (carrier.PlayerStats != null && carrier.PlayerStats.isDead) || 
+                    bool carrierLost = carrier == null || (carrier.PlayerStats != null && carrier.PlayerStats.isDead) || 
                                       (carrier.PlayerEquipment != null && carrier.PlayerEquipment.HasCarriable());
-                    if (carrierDead)
+                    if (carrierLost)
                     {
                         // The laptop lands 0.7 m in front and 0.5 m up from the carrier before
                         // snapping. Pickup leaves Position unchanged, so with no carrier found the
@@ -685,14 +685,14 @@ namespace GaltaRia.World
                 if (rec.Id == caseId && (rec.State == BriefcaseState.WorldGround || rec.State == BriefcaseState.KingHeld))
                 {
                     // Only a handoff from the king triggers the farewell speech.
-                    bool wasKingThrone = rec.State == BriefcaseState.KingHeld;
+                    bool wasKingHeld = rec.State == BriefcaseState.KingHeld;
                     rec.State = BriefcaseState.Carried;
                     rec.CarrierSteamId = requesterSteamId;
                     _serverCases[i] = rec;
                     SpawnOrUpdateVisual(rec);
                     Ac130NetSync.BroadcastBriefcases(_serverCases);
 
-                    if (wasKingThrone)
+                    if (wasKingHeld)
                     {
                         string name = Ac130NetSync.GetPlayerName(requesterSteamId);
                         string speech = $"Godspeed, {name}! Rain fire on those beasts!";

@@ -341,7 +341,7 @@ namespace GaltaRia.World
             Color32 rib = new Color32(64, 70, 82, 255);
             Color32 brass = new Color32(208, 162, 62, 255);
             Color32 accent = new Color32(65, 225, 255, 255);
-            Color32 red = new Color32(255, 175, 40, 255);
+            Color32 amber = new Color32(255, 175, 40, 255);
             Color32 key = new Color32(95, 102, 114, 255);
 
             var root = new GameObject("BriefcaseVisual");
@@ -400,7 +400,7 @@ namespace GaltaRia.World
             AddBox(lid.transform, "WingEmblem", new Vector3(0f, 0.064f, 0.205f), new Vector3(0.26f, 0.008f, 0.045f), brass, emission: 0.35f, metallic: 0.8f);
             AddBox(lid.transform, "FuselageEmblem", new Vector3(0f, 0.065f, 0.205f), new Vector3(0.05f, 0.008f, 0.15f), brass, emission: 0.35f, metallic: 0.8f);
             AddBox(lid.transform, "RuneCore", new Vector3(0f, 0.068f, 0.205f), new Vector3(0.045f, 0.01f, 0.045f), accent, emission: 2.6f, metallic: 0.2f, castShadow: false);
-            AddBox(lid.transform, "StatusLedL", new Vector3(-0.22f, 0.06f, 0.36f), new Vector3(0.03f, 0.012f, 0.02f), red, emission: 2.2f, castShadow: false);
+            AddBox(lid.transform, "StatusLedL", new Vector3(-0.22f, 0.06f, 0.36f), new Vector3(0.03f, 0.012f, 0.02f), amber, emission: 2.2f, castShadow: false);
             AddBox(lid.transform, "StatusLedR", new Vector3(0.22f, 0.06f, 0.36f), new Vector3(0.03f, 0.012f, 0.02f), accent, emission: 2.2f, castShadow: false);
             // The screen sits at the lid's underside (y about 0.001 above the hinge), so it faces
             // the keyboard while closed and shows as the lid opens. Its emission 1.8 gives a lit
@@ -629,7 +629,7 @@ namespace GaltaRia.World
 
             // Four engines along the wing, each with a spinning prop hub.
             float[] enginesX = { -10.2f, -5.4f, 5.4f, 10.2f };
-            var propels = new Transform[4];
+            var propellers = new Transform[4];
             for (int i = 0; i < 4; i++)
             {
                 float ex = enginesX[i];
@@ -645,7 +645,7 @@ namespace GaltaRia.World
                 AddBox(prop.transform, "BladeVertical", Vector3.zero, new Vector3(0.26f, 3.35f, 0.08f), tireDark, castShadow: false);
                 AddBox(prop.transform, "BladeHorizontal", Vector3.zero, new Vector3(3.35f, 0.26f, 0.08f), tireDark, castShadow: false);
                 AddBox(prop.transform, "BladeTipsV", Vector3.zero, new Vector3(0.28f, 3.42f, 0.06f), brass, metallic: 0.2f, castShadow: false);
-                propels[i] = prop.transform;
+                propellers[i] = prop.transform;
             }
 
             // —— Lower gun deck (sponsons + barrels angled down to port, ship-local -X = port/left of hull)
@@ -703,7 +703,7 @@ namespace GaltaRia.World
             return new GunshipVisualRefs
             {
                 Root = root,
-                Propellers = propels,
+                Propellers = propellers,
                 Muzzle25mm = m25.transform,
                 Muzzle40mm = m40.transform,
                 Muzzle105mm = m105.transform,
