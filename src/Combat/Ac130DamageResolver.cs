@@ -182,7 +182,8 @@ namespace GaltaRia.Combat
                     Vector3 flat = new Vector3(toP.x, 0f, toP.z);
                     // A player almost directly under the impact gets a random horizontal
                     // direction, and y is zeroed in every case.
-                    if (flat.sqrMagnitude < 0.01f) flat = Random.insideUnitSphere; flat.y = 0f;
+                    if (flat.sqrMagnitude < 0.01f) flat = Random.insideUnitSphere;
+                    flat.y = 0f;
                     flat.Normalize();
 
                     p.CmdApplyKnockback(p, flat, blastImpulse * falloff, blastUp * falloff);
