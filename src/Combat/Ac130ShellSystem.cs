@@ -334,7 +334,7 @@ public sealed class Ac130ShellSystem : MonoBehaviour
                 sparkCount = 26;
                 shakeRadius = 32f;
                 shakeStrength = 9.5f;
-                Ac130Audio.Play3D(Ac130Audio.Impact40mm, hitPos, 0.9f, 18f, 220f, pitch: UnityEngine.Random.Range(0.94f, 1.06f));
+                Ac130Audio.Play3D(Ac130Audio.Impact40mm, hitPos, 0.9f, 18f, 220f, pitch: Random.Range(0.94f, 1.06f));
                 // Only Bofors and default impacts leave a scorch mark, while Gatling hits leave
                 // none.
                 SpawnScorchCrater(hitPos, diameter: 2.8f, lifetime: 9f);
@@ -348,7 +348,7 @@ public sealed class Ac130ShellSystem : MonoBehaviour
                 sparkCount = 75;
                 shakeRadius = 75f;
                 shakeStrength = 22f;
-                Ac130Audio.Play3D(Ac130Audio.Impact105mm, hitPos, 1.0f, 28f, 320f, pitch: UnityEngine.Random.Range(0.95f, 1.04f));
+                Ac130Audio.Play3D(Ac130Audio.Impact105mm, hitPos, 1.0f, 28f, 320f, pitch: Random.Range(0.95f, 1.04f));
                 SpawnScorchCrater(hitPos, diameter: 6.8f, lifetime: 16f);
                 break;
             case Ac130Weapon.Gatling25mm:
@@ -360,7 +360,7 @@ public sealed class Ac130ShellSystem : MonoBehaviour
                 sparkCount = 8;
                 shakeRadius = 14f;
                 shakeStrength = 3.5f;
-                Ac130Audio.Play3D(Ac130Audio.Impact25mm, hitPos, 0.62f, 12f, 160f, pitch: UnityEngine.Random.Range(0.92f, 1.1f));
+                Ac130Audio.Play3D(Ac130Audio.Impact25mm, hitPos, 0.62f, 12f, 160f, pitch: Random.Range(0.92f, 1.1f));
                 break;
         }
 
@@ -529,7 +529,7 @@ public sealed class Ac130ShellSystem : MonoBehaviour
 
             // Each live flare has a 35% chance per frame to leave one small smoke puff, whose size
             // and lifetime override the system's defaults.
-            if (_smokeBurstSystem != null && UnityEngine.Random.value < 0.35f)
+            if (_smokeBurstSystem != null && Random.value < 0.35f)
             {
                 var emit = new ParticleSystem.EmitParams { position = f.Pos, startSize = 0.75f, startLifetime = 0.85f };
                 _smokeBurstSystem.Emit(emit, 1);

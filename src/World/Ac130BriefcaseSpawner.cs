@@ -590,7 +590,7 @@ namespace GaltaRia.World
             if (targetRatio > 0.001f)
             {
                 // RNG seeded from the world seed
-                var rng = new System.Random((digging.worldSeed != 0 ? (int)digging.worldSeed : System.Environment.TickCount) ^ 0xAC130);
+                var rng = new System.Random((digging.worldSeed != 0 ? (int)digging.worldSeed : Environment.TickCount) ^ 0xAC130);
                 
                 int targetCount = Mathf.Max(1, Mathf.RoundToInt(count * targetRatio));
                 
